@@ -24,11 +24,11 @@ public static class PicZipAssociation
     /// Writes only under HKCU, so no elevation is needed. It is safe to run on every start because
     /// every value is overwritten.
     /// </summary>
-    public static void Ensure()
+    public static void Ensure(string? exePath = null)
     {
         try
         {
-            var exe = Environment.ProcessPath;
+            var exe = exePath ?? Environment.ProcessPath;
             if (string.IsNullOrWhiteSpace(exe) || !File.Exists(exe))
                 return;
 
