@@ -191,15 +191,12 @@ public static class LocalArchiveService
                     long writtenBytes;
                     using (var output = OpenWriteFast(target))
                     {
-                        CopyWithProgress(input, output, buffer, entrySize, bytesDone, totalBytes, entryPath, progress, ct);
+                        // Do not trust the encrypted entry header: a forged zero size could
+                        // otherwise let an unbounded entry slip through, so the limit is checked
+                        // on the bytes as they are written.
+                        CopyWithProgress(input, output, buffer, entrySize, bytesDone, totalBytes, entryPath, progress, ct, MaxEntryBytes);
                         output.Flush();
                         writtenBytes = output.Length;
-                    }
-                    // Do not trust the encrypted entry header: a forged zero size
-                    // could otherwise let an unbounded entry slip through.
-                    if (writtenBytes > MaxEntryBytes)
-                    {
-                        throw new InvalidDataException("Blocked oversized archive entry: " + entryPath);
                     }
 
                     // Actual written bytes are used here, not the header size, so the progress
@@ -375,7 +372,8 @@ public static class LocalArchiveService
         long bytesTotal,
         string name,
         IProgress<ArchiveProgress>? progress,
-        CancellationToken ct)
+        CancellationToken ct,
+        long maxBytes = long.MaxValue)
     {
         int chunk = Math.Min(buffer.Length, IoBufferBytes);
         long lastWorked = 0;
@@ -390,6 +388,9 @@ public static class LocalArchiveService
             // Cancellation is checked after every read, so a large entry can be stopped partway
             // through.
             ct.ThrowIfCancellationRequested();
+            // Stops before the chunk that would pass maxBytes reaches the disk.
+            if (entryWritten + read > maxBytes)
+                throw new InvalidDataException("Blocked oversized archive entry: " + name);
             output.Write(buffer, 0, read);
             entryWritten += read;
             long now = Environment.TickCount64;
