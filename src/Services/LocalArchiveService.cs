@@ -533,7 +533,7 @@ public static class LocalArchiveService
         // name. That name is recorded in the set.
         while (!used.Add(candidate))
         {
-            var dir = Path.GetFileNameWithoutExtension(entryName);
+            var dir = Path.ChangeExtension(entryName, null);
             var ext = Path.GetExtension(entryName);
             candidate = $"{dir}-{++n}{ext}";
         }
