@@ -180,14 +180,16 @@ public partial class AppDialog : Window
     private void CopyPassword_Click(object sender, RoutedEventArgs e)
     {
         if (string.IsNullOrEmpty(PasswordBox.Text)) return;
-        Clipboard.SetText(PasswordBox.Text);
+        // A busy clipboard throws; the text stays in the box to copy by hand.
+        try { Clipboard.SetText(PasswordBox.Text); } catch { }
         PrimaryBtn.Focus();
     }
 
     private void CopyShare_Click(object sender, RoutedEventArgs e)
     {
         if (string.IsNullOrEmpty(ShareUrlBox.Text)) return;
-        Clipboard.SetText(ShareUrlBox.Text);
+        // A busy clipboard throws; the text stays in the box to copy by hand.
+        try { Clipboard.SetText(ShareUrlBox.Text); } catch { }
         PrimaryBtn.Focus();
     }
 

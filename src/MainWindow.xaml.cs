@@ -354,8 +354,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        System.Windows.Clipboard.SetText(text);
-        StatusBar.Text = "Copied " + format + " for " + item.FileName;
+        CopyText(text, "Copied " + format + " for " + item.FileName);
     }
 
     private void CopyItem_Click(object sender, RoutedEventArgs e)
@@ -368,8 +367,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        System.Windows.Clipboard.SetText(text);
-        StatusBar.Text = "Copied " + _settings.CopyFormat + " for " + item.FileName;
+        CopyText(text, "Copied " + _settings.CopyFormat + " for " + item.FileName);
     }
 
     private void CopyAll_Click(object sender, RoutedEventArgs e)
@@ -387,8 +385,24 @@ public partial class MainWindow : Window
             return;
         }
 
-        System.Windows.Clipboard.SetText(string.Join(Environment.NewLine, links));
-        StatusBar.Text = $"Copied {links.Count} link(s).";
+        CopyText(string.Join(Environment.NewLine, links), $"Copied {links.Count} link(s).");
+    }
+
+    /// <summary>
+    /// Clipboard.SetText throws when another program holds the clipboard open; the status then
+    /// says so, and the button can be clicked again.
+    /// </summary>
+    private void CopyText(string text, string ok)
+    {
+        try
+        {
+            System.Windows.Clipboard.SetText(text);
+            StatusBar.Text = ok;
+        }
+        catch
+        {
+            StatusBar.Text = "Could not copy: the clipboard is busy. Try again.";
+        }
     }
 
     private void ClearDone_Click(object sender, RoutedEventArgs e)
