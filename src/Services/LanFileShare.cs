@@ -117,12 +117,13 @@ namespace PelnoTro.Desktop.Services
                         bufferSize: 1024 * 1024, FileOptions.SequentialScan);
                     var total = input.Length;
                     // Quotes are stripped so the name cannot end the quoted filename parameter
-                    // early.
+                    // early. filename* carries the name percent-escaped as UTF-8, so letters
+                    // outside ASCII survive.
                     var safeName = fileName.Replace("\"", "");
                     var hdr = Encoding.ASCII.GetBytes(
                         "HTTP/1.1 200 OK\r\n" +
                         "Content-Type: application/zip\r\n" +
-                        $"Content-Disposition: attachment; filename=\"{safeName}\"\r\n" +
+                        $"Content-Disposition: attachment; filename=\"{safeName}\"; filename*=UTF-8''{Uri.EscapeDataString(fileName)}\r\n" +
                         $"Content-Length: {total}\r\n" +
                         "Connection: close\r\n\r\n");
                     await stream.WriteAsync(hdr, ct);
