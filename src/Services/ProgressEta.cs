@@ -1,7 +1,4 @@
 using System;
-using System.Linq;
-using System.Windows;
-using System.Windows.Interop;
 
 namespace PelnoTro.Desktop.Services
 {
@@ -40,7 +37,7 @@ namespace PelnoTro.Desktop.Services
 
             // No bytes yet: anchor the baseline at zero now, so later calls measure from this
             // moment.
-            if (bytesDone <= 0) { Begin(operation, 0_000_000); return null; }
+            if (bytesDone <= 0) { Begin(operation, 0); return null; }
 
             // Starting from the current byte count makes the rate count only bytes seen since this
             // instance began watching.
