@@ -27,24 +27,24 @@ public partial class App : Application
             .Where(a => File.Exists(a) || Directory.Exists(a))
             .ToList();
 
-        var pics = paths.Where(PicZipAssociation.IsArchive).ToList();
+        var archives = paths.Where(PicZipAssociation.IsArchive).ToList();
         var extras = paths.Where(p => !PicZipAssociation.IsArchive(p)).ToList();
 
         // Opened with .piczip → ZIP app only (no PelnoTro JPEG/PNG UI at launch).
-        if (zipOnly || pics.Count > 0)
+        if (zipOnly || archives.Count > 0)
         {
             // Both branches reach here with this true, so the archive window always starts
             // standalone when launched this way.
-            var br = new ArchiveWindow { StandaloneMode = zipOnly || pics.Count > 0 };
+            var archiveWindow = new ArchiveWindow { StandaloneMode = zipOnly || archives.Count > 0 };
             if (extras.Count > 0)
-                br.AddPaths(extras);
+                archiveWindow.AddPaths(extras);
 
-            MainWindow = br;
-            br.Show();
+            MainWindow = archiveWindow;
+            archiveWindow.Show();
             // Extras are added before extraction starts so they join the same window; queueMore
             // false keeps the archives from being queued behind them.
-            if (pics.Count > 0)
-                br.BeginExtract(pics, queueMore: false);
+            if (archives.Count > 0)
+                archiveWindow.BeginExtract(archives, queueMore: false);
             return;
         }
 

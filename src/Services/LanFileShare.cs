@@ -209,9 +209,9 @@ namespace PelnoTro.Desktop.Services
                 {
                     if (ua.Address.AddressFamily != AddressFamily.InterNetwork) continue;
                     if (IPAddress.IsLoopback(ua.Address)) continue;
-                    var b = ua.Address.ToString();
-                    if (b.StartsWith("169.254.", StringComparison.Ordinal)) continue; // APIPA
-                    return b;
+                    var address = ua.Address.ToString();
+                    if (address.StartsWith("169.254.", StringComparison.Ordinal)) continue; // APIPA
+                    return address;
                 }
             }
             return null;

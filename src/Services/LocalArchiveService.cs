@@ -533,9 +533,9 @@ public static class LocalArchiveService
         // name. That name is recorded in the set.
         while (!used.Add(candidate))
         {
-            var dir = Path.ChangeExtension(entryName, null);
+            var stem = Path.ChangeExtension(entryName, null);
             var ext = Path.GetExtension(entryName);
-            candidate = $"{dir}-{++n}{ext}";
+            candidate = $"{stem}-{++n}{ext}";
         }
 
         return candidate;
